@@ -1,4 +1,4 @@
-using BatteryTester_BT1100.Report.IFRP;
+using ToolsKits;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -286,6 +286,10 @@ namespace BatteryTester_BT1100.DeviceCommand
                 }
                 else
                 {
+                    if (willConnectedLANDARENDevice != null)
+                    {
+                        willConnectedLANDARENDevice();
+                    }
                     if (TryHandshake(comNameList) == true)
                     {
                         return true;
@@ -820,7 +824,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     else
                     {
                         //百分比 = 起始百分比 + (成功燒錄bin檔的長度) / (總長度) * (100 - 起始百分比)
-                        int currentPercent = startPercent + (int)((float)i / (float)length * (100 - startPercent));
+                        int currentPercent = startPercent + (int)((float)(i + COUNT_PER_PACKAGE) / (float)length * (100 - startPercent));
                         controlProgressBar(currentPercent);
                     }
                 }

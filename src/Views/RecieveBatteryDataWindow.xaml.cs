@@ -251,7 +251,7 @@ namespace BatteryTester_BT1100.Views
                 // The poll interval is 500 ms while no device answers and 1000 ms once one is
                 // present.
                 int slipTimer = 500;
-                this.objDeviceCommand.willConnectedDHCDevice += this.willConnected;
+                this.objDeviceCommand.willConnectedLANDARENDevice += this.willConnected;
                 while (true)
                 {
                     if (this.objDeviceCommand != null)

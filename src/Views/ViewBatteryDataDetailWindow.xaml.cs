@@ -589,9 +589,10 @@ namespace BatteryTester_BT1100.Views
                                 return;
                             }
 
-                            // Version 얻어오기
-                            string strMsg = typeMsg.AssemblyQualifiedName;
-                            string strFind = "Version=";
+                            // Version 얻어오기: the COM type only names mscorlib's version, so the
+                            // installed Excel's comes from its CurVer, e.g. "Excel.Application.16"
+                            string strMsg = (string)Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CurVer").GetValue("");
+                            string strFind = "Excel.Application.";
                             strMsg = strMsg.Substring(strMsg.IndexOf(strFind) + strFind.Length, 2);
                             int numMsg = Convert.ToInt32(strMsg);
                             if (numMsg < Constance.availableExcelVersion)

@@ -58,7 +58,7 @@ namespace BatteryTester_BT1100
         public static string PREV_EXPORT_FILE_PATH_RECORD = "ep.pth";
         public static string EXCEL_FILTER = "Excel Files(.xls)|*.xls|Excel Files(.xlsx)|*.xlsx| Excel Files(*.xlsm)|*.xlsm";
 
-        public static string EXPORT_FILE_EXT = "HTML|*.html|XLS|*.xls|CSV|*.csv";
+        public static string EXPORT_FILE_EXT = "HTML|*.html|XLS|*.xls|CSV|*.csv|PDF|*.pdf";
 
         public static string IMPORT_FILE_EXT = "HTML|*.html";
         public static string IMPORT_PRINT_TITLE_IMAGE_FILE_EXT = "BMP|*.bmp|PNG|*.png|JPEG|*.jpg";

@@ -39,6 +39,9 @@ namespace BatteryTester_BT1100.Views
             Thread objExportThread = new Thread(() =>
             {
                 dynamic objExcel = Activator.CreateInstance(Type.GetTypeFromProgID("Excel.Application"));
+                string sMessage = Translator.getCurrentValue("resExportSucceed");
+                string sTitle = Translator.getCurrentValue("resExportSucceedTitle");
+                MessageBoxImage emIcon = MessageBoxImage.Information;
                 try
                 {
                     objExcel.DisplayAlerts = false;
@@ -59,6 +62,9 @@ namespace BatteryTester_BT1100.Views
                 catch (Exception ex)
                 {
                     Logger.e("export failed, reason = " + ex.Message);
+                    sMessage = ex.Message;
+                    sTitle = Translator.getCurrentValue("resErrorDialogTitle");
+                    emIcon = MessageBoxImage.Error;
                 }
                 finally
                 {
@@ -68,7 +74,7 @@ namespace BatteryTester_BT1100.Views
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     this.Close();
-                    MessageBox.Show(Translator.getCurrentValue("resExportSucceed"), Translator.getCurrentValue("resExportSucceedTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(sMessage, sTitle, MessageBoxButton.OK, emIcon);
                 }));
             });
             objExportThread.Start();

@@ -532,16 +532,15 @@ namespace BatteryTester_BT1100.Views
             try
             {
                 string theHtml = null;
+                Constance.TEST_REPORT_COLUMN_NUMBER = iReportType.columnNumber;
                 if (bIsSearchMode)
                 {
                     theHtml = sSearchHtml;
                 }
                 else
                 {
-                    // The report is reloaded so that edits made on the page are exported. The
-                    // column count is published for the exporters.
+                    // The report is reloaded so that edits made on the page are exported.
                     sHtml = iReportType.getReportHTML();
-                    Constance.TEST_REPORT_COLUMN_NUMBER = iReportType.columnNumber;
                     theHtml = sHtml;
                 }
 
@@ -575,7 +574,7 @@ namespace BatteryTester_BT1100.Views
                     {
                         // FilterIndex is 1-based and follows the order of
                         // Constance.EXPORT_FILE_EXT. Here 1 means HTML, 2 and 3 mean Excel, and
-                        // anything that is not 1 also reaches the PDF branch below.
+                        // 4 means PDF.
                         if (sfd.FilterIndex == 2 || sfd.FilterIndex == 3)
                         {
                             // A null type means no Excel COM registration exists on this machine.
@@ -621,8 +620,7 @@ namespace BatteryTester_BT1100.Views
                             // skipped once and then reset.
                             isExportExcel = true;
                         }
-
-                        if (sfd.FilterIndex == 1)
+                        else if (sfd.FilterIndex == 1)
                         {
                             if (String.IsNullOrEmpty(theHtml)) // Html 이 비어 있을 경우 (Excel Hang 상황 방지)
                             {

@@ -309,9 +309,9 @@ namespace BatteryTester_BT1100.DeviceCommand
         private List<string> ScanComNamesByPIDVID(string PID, string VID)
         {
             List<string> comNameList = new List<string>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
-
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity"))
+            using (ManagementObjectCollection queryObjs = searcher.Get())
+            foreach (ManagementObject queryObj in queryObjs)
             {
                 if (queryObj["Caption"] != null)
                 {
@@ -356,11 +356,16 @@ namespace BatteryTester_BT1100.DeviceCommand
                     objPort.Write(ERASE_DEVICE_DATA_COMMAND);
                     objPort.ReadTimeout = 2000;
                     string sResponseString = objPort.ReadExisting();
-                    // Waits until the tester's reply ends in '\r'; there is no limit on the number
-                    // of polls.
+                    // Waits until the tester's reply ends in '\r'; ReadTimeout does not hold for
+                    // ReadExisting, so the polls stop after GET_DEVICE_STATUS_RETRY_TIMES.
+                    int iRetryTimes = 0;
                     while ((sResponseString.Length == 0) || (!sResponseString.Last().Equals('\r')))
                     {
                         Thread.Sleep(500);
+                        if (++iRetryTimes > GET_DEVICE_STATUS_RETRY_TIMES)
+                        {
+                            throw new TimeoutException("device does not answer the erase command");
+                        }
                         sResponseString = objPort.ReadExisting();
                     }
                     objPort.Close();
@@ -375,6 +380,10 @@ namespace BatteryTester_BT1100.DeviceCommand
             catch (System.IO.IOException e)
             {
                 Logger.e(e.Message);
+                if (objPort != null && objPort.IsOpen)
+                {
+                    objPort.Close();
+                }
                 return false;
             }
             catch (Exception ee)
@@ -523,8 +532,9 @@ namespace BatteryTester_BT1100.DeviceCommand
             }
             catch (Exception exError)
             {
-                didErrorReceivedDate();
+                // The caller reports the error, and no success after it.
                 Logger.e(exError.ToString());
+                throw;
             }
         }
 
@@ -546,8 +556,10 @@ namespace BatteryTester_BT1100.DeviceCommand
                 string sFilePath = string.Format("{0}{1}{2}", sSaveFolder, Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER, file.Name);
                 if (!File.Exists(sFilePath))
                 {
-                    Bitmap b = new Bitmap(file.FullName);
-                    b.Save(sFilePath);
+                    using (Bitmap b = new Bitmap(file.FullName))
+                    {
+                        b.Save(sFilePath);
+                    }
                 }
             }
 
@@ -564,15 +576,25 @@ namespace BatteryTester_BT1100.DeviceCommand
 
         private void cbPortDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
+            // One handler reads the whole transfer; events raised while it runs leave it to that one.
+            if (!Monitor.TryEnter(balanceLock))
+            {
+                return;
+            }
             try
             {
                 int count = 0;
                 bool isFinished = false;
-                while (!isFinished)
+                startTiming = DateTime.Now;
+                // The transfer is given up once the tester sends nothing for timeoutTime seconds.
+                while (!isFinished && (DateTime.Now - startTiming).TotalSeconds < timeoutTime)
                 {
-                    startTiming = DateTime.Now;
                     isStartTransmission = true;
                     string sReceiveData = objPort.ReadExisting();
+                    if (sReceiveData.Length > 0)
+                    {
+                        startTiming = DateTime.Now;
+                    }
                     sReceiveString += sReceiveData;
                     Console.WriteLine("目前資料為:" + sReceiveString);
 
@@ -606,8 +628,8 @@ namespace BatteryTester_BT1100.DeviceCommand
                     Thread.Sleep(100);
                 }
 
-                // The loop above exits only after isFinished is set, so this branch is taken
-                // whenever no exception occurred.
+                // Without isFinished the loop above ended by its timeout, and the else branch
+                // closes the port.
                 if (sReceiveString.Contains('\r') & isFinished == true)
                 {
                     Logger.e("資料已到齊");
@@ -651,7 +673,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                 else
                 {
 
-                    Logger.e("持續2秒都等不到回傳訊息");
+                    Logger.e("持續" + timeoutTime + "秒都等不到回傳訊息");
                     //因為沒有收到結合符號會被強制關閉，Port會鎖死
                     //所以要else時強制關閉Port
                     try
@@ -680,7 +702,18 @@ namespace BatteryTester_BT1100.DeviceCommand
             {
                 Logger.e(exception.Message);
                 iLineNumber = 0;
+                if (objPort != null)
+                {
+                    objPort.DataReceived -= cbPortDataReceived;
+                    objPort.ErrorReceived -= cbPortErrorReceived;
+                    objPort.Close();
+                    objPort = null;
+                }
                 didErrorReceivedDate();
+            }
+            finally
+            {
+                Monitor.Exit(balanceLock);
             }
         }
         #endregion

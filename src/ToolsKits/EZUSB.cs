@@ -18,9 +18,9 @@ namespace ToolsKits
         {
             string sUsbID = string.Format("VID_{0:X4}&PID_{1:X4}", vid, pid);
             List<PnPEntityInfo> listDevices = new List<PnPEntityInfo>();
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
-
-            foreach (ManagementObject queryObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity"))
+            using (ManagementObjectCollection queryObjs = searcher.Get())
+            foreach (ManagementObject queryObj in queryObjs)
             {
                 if (Convert.ToString(queryObj["DeviceID"]).Contains(sUsbID))
                 {

@@ -396,8 +396,8 @@ namespace BatteryTester_BT1100.Views
                                                       MessageBoxImage.Asterisk);
         }
         /// <summary>
-        /// The command object is disposed here, so a later start on this screen uses a disposed
-        /// command.
+        /// The failed command object is disposed here and replaced, so the detection thread and a
+        /// later start on this screen use a new command.
         /// </summary>
         private void didErrorReceive()
         {
@@ -407,6 +407,8 @@ namespace BatteryTester_BT1100.Views
             this.objDeviceCommand.didReceivedProgressDate -= doReceivedData;
             
             this.objDeviceCommand.Dispose();
+            this.objDeviceCommand = new DeviceCommand.Command();
+            this.objDeviceCommand.willConnectedLANDARENDevice += this.willConnected;
 
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
@@ -545,7 +547,7 @@ namespace BatteryTester_BT1100.Views
         {
             try
             {
-
+                this.Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
                 this.objDeviceCommand.Dispose();
                 this.objDeviceCommand = null;
                 if (this.objConnectedDeviceThread != null)

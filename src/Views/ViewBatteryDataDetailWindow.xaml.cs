@@ -70,7 +70,7 @@ namespace BatteryTester_BT1100.Views
             iReportType = testType;
             sHtml = iReportType.getReportHTML();
             BatteryTester_BT1100.DeviceCommand.Command.copyHtmlImageIfNeed();
-            ConvertColumnsName(sHtml, true);
+            sHtml = ConvertColumnsName(sHtml, true);
             ObjectForScriptingHelper objForScriptHelper = new ObjectForScriptingHelper();
             objForScriptHelper.didDeleteData += new ObjectForScriptingHelper.didDeleteDataByArray(didDeleteData);
             objForScriptHelper.didEditData += new ObjectForScriptingHelper.didDeitDataWithString(didEditData);
@@ -253,7 +253,9 @@ namespace BatteryTester_BT1100.Views
         /* Data 뮤텍스 처리 코드 */
         public void clearMutex()
         {
-            // Only drops the reference. ReleaseMutex and Dispose are not called here.
+            // The mutex is never owned, so it is disposed without ReleaseMutex; the name is free
+            // again once its last handle is closed.
+            objMutex?.Dispose();
             objMutex = null;
         }
 
@@ -502,7 +504,7 @@ namespace BatteryTester_BT1100.Views
                 }
                 else
                 {
-                    theHtml = iReportType.getReportHTML();
+                    theHtml = ConvertColumnsName(iReportType.getReportHTML(), false);
                 }
 
                 theHtml = doGetSelectedHtml(theHtml);
@@ -539,8 +541,9 @@ namespace BatteryTester_BT1100.Views
                 }
                 else
                 {
-                    // The report is reloaded so that edits made on the page are exported.
-                    sHtml = iReportType.getReportHTML();
+                    // The report is reloaded so that edits made on the page are exported, with its
+                    // labels and image path as the page shows them.
+                    sHtml = ConvertColumnsName(iReportType.getReportHTML(), false);
                     theHtml = sHtml;
                 }
 
@@ -565,7 +568,7 @@ namespace BatteryTester_BT1100.Views
                     sfd.FilterIndex = 1;
 
                     if (sPrevFilePath != null)
-                        sfd.FileName = Path.GetDirectoryName(sPrevFilePath).ToString();
+                        sfd.InitialDirectory = Path.GetDirectoryName(sPrevFilePath).ToString();
 
                     sfd.FileName = "file name";
                     sfd.OverwritePrompt = true;
@@ -849,8 +852,8 @@ namespace BatteryTester_BT1100.Views
             // The browser control is released explicitly when the window closes.
             wbResultView.Dispose();
             GC.Collect();
-            // Drops the mutex reference, the same as clearMutex.
-            objMutex = null;
+            // Disposes the mutex, the same as clearMutex.
+            clearMutex();
         }
 
         private void wbResultView_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)

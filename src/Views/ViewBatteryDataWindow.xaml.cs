@@ -439,7 +439,7 @@ namespace BatteryTester_BT1100.Views
                         {
                             // The handler is attached before the import starts so every progress
                             // callback reaches the bar. TestType raises this event statically, so
-                            // it stays attached until it is removed below.
+                            // it stays attached until it is removed below or the screen unloads.
                             TestType.didProcessImportData += didProcessData;
 
 
@@ -614,6 +614,8 @@ namespace BatteryTester_BT1100.Views
         {
             try
             {
+                TestType.didProcessImportData -= didProcessData;
+                this.Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
                 if (mAlertThread != null)
                 {
                     mAlertThread.Abort();

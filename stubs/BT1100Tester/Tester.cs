@@ -31,6 +31,8 @@ public sealed class Tester : IDisposable
     /// <summary>A device whose flash writes fail: every page is answered with er@.</summary>
     public bool FailFlash { get; set; }
     public byte[]? FlashedImage { get; private set; }
+    /// <summary>The count it announces before its records; their number when null.</summary>
+    public string? Count { get; set; }
 
     public Tester(string comName, IEnumerable<string> records, bool dfu = false, string? imageFile = null)
     {
@@ -106,7 +108,7 @@ public sealed class Tester : IDisposable
                     break;
                 case "r^":
                     // The records follow the count in a few pieces, as a real transfer arrives.
-                    Send($"c:{Records.Count}\r");
+                    Send($"c:{Count ?? Records.Count.ToString()}\r");
                     foreach (string[] piece in Records.Chunk(2))
                     {
                         Thread.Sleep(50);

@@ -25,7 +25,7 @@ namespace System.Management
     {
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementBaseObject> objects;
 
@@ -56,9 +56,13 @@ namespace System.Management
             {
             }
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string scope, string queryString)
         {
@@ -86,6 +90,10 @@ namespace System.Management
                 }
             }
             return new ManagementObjectCollection(objects);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using BatteryTester_BT1100.DeviceCommand;
 using BatteryTester_BT1100.DeviceDataConverter;
 using BT1100Tester;
@@ -39,16 +40,18 @@ namespace BatteryTester_BT1100.Tests
         {
             Command objCommand = new Command();
             Assert.True(objCommand.isDeviceAvailable());
-            string sResult = null;
+            List<string> listEvents = new List<string>();
             ManualResetEventSlim objDone = new ManualResetEventSlim();
-            objCommand.didEndReceivedDate += bStatus => { sResult = sResult ?? "end"; objDone.Set(); };
-            objCommand.didEmptyReceivedDate += () => { sResult = sResult ?? "empty"; objDone.Set(); };
-            objCommand.didErrorReceivedDate += () => { sResult = sResult ?? "error"; objDone.Set(); };
+            objCommand.didEndReceivedDate += bStatus => { listEvents.Add("end"); objDone.Set(); };
+            objCommand.didEmptyReceivedDate += () => { listEvents.Add("empty"); objDone.Set(); };
+            objCommand.didErrorReceivedDate += () => { listEvents.Add("error"); objDone.Set(); };
             objCommand.didReceivedProgressDate += iPercent => listPercent?.Add(iPercent);
 
             objCommand.getDeviceTestData();
-            Assert.True(objDone.Wait(TimeSpan.FromSeconds(10)));
-            sEnd = sResult;
+            // a silent tester is given up after Command's 10 s; a second event would follow within 1 s
+            Assert.True(objDone.Wait(TimeSpan.FromSeconds(20)));
+            Thread.Sleep(1000);
+            sEnd = string.Join(" ", listEvents);
             return objCommand;
         }
 
@@ -122,7 +125,7 @@ namespace BatteryTester_BT1100.Tests
         }
 
         [Fact]
-        public void Receive_from_an_empty_tester_and_a_record_of_no_type()
+        public void Receive_from_an_empty_tester_a_record_of_no_type_and_a_broken_transfer()
         {
             using (new Tester(COM_NAME, new string[0]))
             {
@@ -135,6 +138,24 @@ namespace BatteryTester_BT1100.Tests
                 Assert.Equal("error", sEnd);
             }
             Assert.False(Directory.Exists(Constance.BATTERYTESTER_SAVE_FOLDER) && Directory.GetFiles(Constance.BATTERYTESTER_SAVE_FOLDER, "*.html").Any());
+
+            // a count it can't read: the port is closed, so the record that follows raises nothing more
+            using (new Tester(COM_NAME, new[] { "1," + Fields("b", 12) }) { Count = "x" })
+            {
+                Receive(out string sEnd);
+                Assert.Equal("error", sEnd);
+            }
+            // fewer records than its count: given up when nothing more comes, and the port serves again
+            using (Tester objTester = new Tester(COM_NAME, new[] { "1," + Fields("b", 12) }) { Count = "2" })
+            {
+                Receive(out string sEnd);
+                Assert.Equal("error", sEnd);
+
+                objTester.Count = null;
+                Receive(out sEnd);
+                Assert.Equal("end", sEnd);
+                Assert.Equal(1, RowCount(ReportOf(TestTypeFactory.batteryTest_BT1100)));
+            }
         }
 
         [Fact]
@@ -146,6 +167,12 @@ namespace BatteryTester_BT1100.Tests
 
                 Receive(out sEnd);
                 Assert.Equal("empty", sEnd);
+
+                // a tester that no longer answers: in bootloader mode it waits for its own requests
+                new Command().doBootLoader();
+                Task<bool> objErase = Task.Run(() => new Command().doEraseDeviceData());
+                Assert.True(objErase.Wait(TimeSpan.FromSeconds(10)));
+                Assert.False(objErase.Result);
             }
         }
 

@@ -159,7 +159,7 @@ namespace BatteryTester_BT1100.Tests
         }
 
         [Fact]
-        public void Erase_the_testers_records()
+        public async Task Erase_the_testers_records()
         {
             using (new Tester(COM_NAME, new[] { "1," + Fields("b", 12) }))
             {
@@ -171,8 +171,8 @@ namespace BatteryTester_BT1100.Tests
                 // a tester that no longer answers: in bootloader mode it waits for its own requests
                 new Command().doBootLoader();
                 Task<bool> objErase = Task.Run(() => new Command().doEraseDeviceData());
-                Assert.True(objErase.Wait(TimeSpan.FromSeconds(10)));
-                Assert.False(objErase.Result);
+                Assert.Same(objErase, await Task.WhenAny(objErase, Task.Delay(TimeSpan.FromSeconds(10))));
+                Assert.False(await objErase);
             }
         }
 

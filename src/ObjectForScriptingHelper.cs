@@ -12,7 +12,7 @@ namespace BatteryTester_BT1100
 
         public delegate void saveIDEvent(string id);
         public delegate void decodeEvent(string sIndex, string sValue);
-        public delegate void didDeitDataWithString(string sIndex, string sValue); 
+        public delegate void didEditDataWithString(string sIndex, string sValue); 
         public delegate void didDeleteDataByArray(string[] arrIndex); 
         public delegate string getIDEvent(); 
         public delegate void saveCursorPosEvent(int cursorPos); 
@@ -23,7 +23,7 @@ namespace BatteryTester_BT1100
         #region Public variable
 
         public event didDeleteDataByArray didDeleteData; 
-        public event didDeitDataWithString didEditData; 
+        public event didEditDataWithString didEditData; 
         public event decodeEvent decodeWarrantyCode;
         public event saveIDEvent saveTextID;
         public event getIDEvent getTextID;

@@ -45,13 +45,13 @@ namespace BatteryTester_BT1100.DeviceCommand
 
         readonly object balanceLock = new object();
 
-        public event didEndReceivedDateByHTMLString didEndReceivedDate;
+        public event didEndReceivedDataByHTMLString didEndReceivedData;
 
-        public event didErrorDeceivedDate didErrorReceivedDate;
+        public event didErrorReceived didErrorReceivedData;
 
-        public event didReceivedProgress didReceivedProgressDate;
+        public event didReceivedProgress didReceivedProgressData;
         public event willConnectedDevice willConnectedLANDARENDevice;
-        public event didEndReceivedDateEmpty didEmptyReceivedDate;
+        public event didEndReceivedDataEmpty didEmptyReceivedData;
         public Command()
         {
             //定義建構子
@@ -126,7 +126,7 @@ namespace BatteryTester_BT1100.DeviceCommand
             catch (System.IO.IOException exError)
             {
                 Logger.e(exError.ToString());
-                didErrorReceivedDate();
+                didErrorReceivedData();
             }
         }
 
@@ -424,13 +424,13 @@ namespace BatteryTester_BT1100.DeviceCommand
                 {
                     int percent = Convert.ToInt16((Convert.ToDouble(i) / Convert.ToDouble(len)) * 100);
 
-                    if (didReceivedProgressDate != null)
+                    if (didReceivedProgressData != null)
                     {
-                        didReceivedProgressDate(percent);
+                        didReceivedProgressData(percent);
                     }
                     // sData is consumed from the front after each record, so the first character
                     // is always the type digit of the current record; a non-digit here throws and
-                    // the whole conversion ends in didErrorReceivedDate.
+                    // the whole conversion ends in didErrorReceivedData.
                     char typeChar = sData.First();
                     int type = Convert.ToInt32(typeChar.ToString());
                     int entryLength = Convert.ToUInt16(sData.IndexOf("\r"));
@@ -610,7 +610,7 @@ namespace BatteryTester_BT1100.DeviceCommand
 
                         if (count == sendReceiveLength)
                         {
-                            didReceivedProgressDate(100);
+                            didReceivedProgressData(100);
                             isFinished = true;
                         }
                         else
@@ -618,9 +618,9 @@ namespace BatteryTester_BT1100.DeviceCommand
                             // Progress is records received over the count; 3 of 12 gives 25.
                             int percent = Convert.ToInt16((Convert.ToDouble(sendReceiveLength) / Convert.ToDouble(count)) * 100);
 
-                            if (didReceivedProgressDate != null)
+                            if (didReceivedProgressData != null)
                             {
-                                didReceivedProgressDate(percent);
+                                didReceivedProgressData(percent);
                             }
                         }
                     }
@@ -650,19 +650,19 @@ namespace BatteryTester_BT1100.DeviceCommand
                             objPort.ErrorReceived -= cbPortErrorReceived;
                             objPort = null;
                             // A count of zero means the tester holds no records, which is reported
-                            // through didEmptyReceivedDate instead of writing reports.
+                            // through didEmptyReceivedData instead of writing reports.
                             if (count > 0)
                             {
                                
                                 Convert2HTMLAndSave(sReceiveString);
-                                if (didEndReceivedDate != null)
-                                    didEndReceivedDate(true);
+                                if (didEndReceivedData != null)
+                                    didEndReceivedData(true);
                             }
                             else
                             {
-                                if (didEmptyReceivedDate != null)
+                                if (didEmptyReceivedData != null)
                                 {
-                                    didEmptyReceivedDate();
+                                    didEmptyReceivedData();
                                 }
 
                             }
@@ -693,7 +693,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                         GC.Collect();
                     }
 
-                    didErrorReceivedDate();
+                    didErrorReceivedData();
                 }
 
 
@@ -709,7 +709,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     objPort.Close();
                     objPort = null;
                 }
-                didErrorReceivedDate();
+                didErrorReceivedData();
             }
             finally
             {
@@ -956,9 +956,9 @@ namespace BatteryTester_BT1100.DeviceCommand
 
         #endregion
 
-        public delegate void didEndReceivedDateByHTMLString(bool bReceiveStatus);
-        public delegate void didEndReceivedDateEmpty();
-        public delegate void didErrorDeceivedDate();
+        public delegate void didEndReceivedDataByHTMLString(bool bReceiveStatus);
+        public delegate void didEndReceivedDataEmpty();
+        public delegate void didErrorReceived();
         public delegate void didReceivedProgress(int iPercent);
         public delegate void willConnectedDevice();
     }

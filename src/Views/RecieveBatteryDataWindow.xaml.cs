@@ -308,10 +308,10 @@ namespace BatteryTester_BT1100.Views
                 doStartTrasmissionImageShow();
                 // Handlers are attached on each start and detached by whichever completion
                 // callback fires, so a repeat transfer never receives duplicate events.
-                this.objDeviceCommand.didEndReceivedDate += didEndReceive;
-                this.objDeviceCommand.didErrorReceivedDate += didErrorReceive;
-                this.objDeviceCommand.didEmptyReceivedDate += didEmptyReceive;
-                this.objDeviceCommand.didReceivedProgressDate += doReceivedData;
+                this.objDeviceCommand.didEndReceivedData += didEndReceive;
+                this.objDeviceCommand.didErrorReceivedData += didErrorReceive;
+                this.objDeviceCommand.didEmptyReceivedData += didEmptyReceive;
+                this.objDeviceCommand.didReceivedProgressData += doReceivedData;
                 this.objDeviceCommand.getDeviceTestData();
             }
             catch (Exception ex)
@@ -372,10 +372,10 @@ namespace BatteryTester_BT1100.Views
         /// </summary>
         private void didEmptyReceive()
         {
-            this.objDeviceCommand.didEndReceivedDate -= didEndReceive;
-            this.objDeviceCommand.didErrorReceivedDate -= didErrorReceive;
-            this.objDeviceCommand.didEmptyReceivedDate -= didEmptyReceive;
-            this.objDeviceCommand.didReceivedProgressDate -= doReceivedData;
+            this.objDeviceCommand.didEndReceivedData -= didEndReceive;
+            this.objDeviceCommand.didErrorReceivedData -= didErrorReceive;
+            this.objDeviceCommand.didEmptyReceivedData -= didEmptyReceive;
+            this.objDeviceCommand.didReceivedProgressData -= doReceivedData;
 
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
@@ -401,10 +401,10 @@ namespace BatteryTester_BT1100.Views
         /// </summary>
         private void didErrorReceive()
         {
-            this.objDeviceCommand.didEndReceivedDate -= didEndReceive;
-            this.objDeviceCommand.didErrorReceivedDate -= didErrorReceive;
-            this.objDeviceCommand.didEmptyReceivedDate -= didEmptyReceive;
-            this.objDeviceCommand.didReceivedProgressDate -= doReceivedData;
+            this.objDeviceCommand.didEndReceivedData -= didEndReceive;
+            this.objDeviceCommand.didErrorReceivedData -= didErrorReceive;
+            this.objDeviceCommand.didEmptyReceivedData -= didEmptyReceive;
+            this.objDeviceCommand.didReceivedProgressData -= doReceivedData;
             
             this.objDeviceCommand.Dispose();
             this.objDeviceCommand = new DeviceCommand.Command();
@@ -434,10 +434,10 @@ namespace BatteryTester_BT1100.Views
         /// </summary>
         private void didEndReceive(bool bReceiveStatus)
         {
-            this.objDeviceCommand.didEndReceivedDate -= didEndReceive;
-            this.objDeviceCommand.didErrorReceivedDate -= didErrorReceive;
-            this.objDeviceCommand.didEmptyReceivedDate -= didEmptyReceive;
-            this.objDeviceCommand.didReceivedProgressDate -= doReceivedData;
+            this.objDeviceCommand.didEndReceivedData -= didEndReceive;
+            this.objDeviceCommand.didErrorReceivedData -= didErrorReceive;
+            this.objDeviceCommand.didEmptyReceivedData -= didEmptyReceive;
+            this.objDeviceCommand.didReceivedProgressData -= doReceivedData;
 
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {

@@ -73,7 +73,7 @@ namespace BatteryTester_BT1100.Views
             sHtml = ConvertColumnsName(sHtml, true);
             ObjectForScriptingHelper objForScriptHelper = new ObjectForScriptingHelper();
             objForScriptHelper.didDeleteData += new ObjectForScriptingHelper.didDeleteDataByArray(didDeleteData);
-            objForScriptHelper.didEditData += new ObjectForScriptingHelper.didDeitDataWithString(didEditData);
+            objForScriptHelper.didEditData += new ObjectForScriptingHelper.didEditDataWithString(didEditData);
             objForScriptHelper.saveTextID += saveTextID;
             objForScriptHelper.getTextID += getTextID;
             objForScriptHelper.saveCursorPos += saveCursorPos;

@@ -42,10 +42,10 @@ namespace BatteryTester_BT1100.Tests
             Assert.True(objCommand.isDeviceAvailable());
             List<string> listEvents = new List<string>();
             ManualResetEventSlim objDone = new ManualResetEventSlim();
-            objCommand.didEndReceivedDate += bStatus => { listEvents.Add("end"); objDone.Set(); };
-            objCommand.didEmptyReceivedDate += () => { listEvents.Add("empty"); objDone.Set(); };
-            objCommand.didErrorReceivedDate += () => { listEvents.Add("error"); objDone.Set(); };
-            objCommand.didReceivedProgressDate += iPercent => listPercent?.Add(iPercent);
+            objCommand.didEndReceivedData += bStatus => { listEvents.Add("end"); objDone.Set(); };
+            objCommand.didEmptyReceivedData += () => { listEvents.Add("empty"); objDone.Set(); };
+            objCommand.didErrorReceivedData += () => { listEvents.Add("error"); objDone.Set(); };
+            objCommand.didReceivedProgressData += iPercent => listPercent?.Add(iPercent);
 
             objCommand.getDeviceTestData();
             // a silent tester is given up after Command's 10 s; a second event would follow within 1 s

@@ -27,8 +27,8 @@ namespace BatteryTester_BT1100.DeviceCommand
         const string CHANGE_TO_BOOTLOADER_MODE_COMMAND = "d^\r";
         const string SIGN_OF_DATA_IS_FULL = "full";
         const Parity DEFAULT_PARITY = Parity.None;
-        const StopBits DEFAULT_STOPBITES = StopBits.One;
-        const int DATA_TYPE = 8;
+        const StopBits DEFAULT_STOPBITS = StopBits.One;
+        const int DATA_BITS = 8;
         const int BAUD_RATE = 115200;
         const int GET_DEVICE_STATUS_RETRY_TIMES = 5;
         static bool isDetected = false;
@@ -43,7 +43,7 @@ namespace BatteryTester_BT1100.DeviceCommand
         string sReceiveString = null;
         COMMAND_TYPE iCMD = COMMAND_TYPE.COMMAND_TYPE_UNKNOW;
 
-        readonly object balanceLock = new object();
+        readonly object receiveLock = new object();
 
         public event didEndReceivedDataByHTMLString didEndReceivedData;
 
@@ -103,7 +103,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     throw new System.IO.IOException("com port not avaliable");
                 }
 
-                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
+                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_BITS, DEFAULT_STOPBITS);
                 objPort.Encoding = System.Text.Encoding.UTF8;
                 objPort.DataReceived += cbPortDataReceived;
                 objPort.ErrorReceived += cbPortErrorReceived;
@@ -139,7 +139,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     Logger.e("com port is not detection");
                     throw new System.IO.IOException("com port not avaliable");
                 }
-                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
+                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_BITS, DEFAULT_STOPBITS);
                 objPort.Encoding = System.Text.Encoding.UTF8;
                 objPort.Open();
                 sReceiveString = null;
@@ -207,18 +207,18 @@ namespace BatteryTester_BT1100.DeviceCommand
                     // 嘗試與EVB硬mode handshake(傳送zf“\r”,回應從port讀buffer出直到出現'\r'本次讀取動作結束
                     int iRetryTimes = 0;
                     iCMD = COMMAND_TYPE.COMMAND_TYPE_GET_STATUS;
-                    sp = new SerialPort(item, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
+                    sp = new SerialPort(item, BAUD_RATE, DEFAULT_PARITY, DATA_BITS, DEFAULT_STOPBITS);
                     sp.Encoding = System.Text.Encoding.UTF8;
                     sp.ReadTimeout = 2000; //設定總操作時間，超過時間無論讀了多少東西，ReadExisting只回傳現有數據就結束。
                     Console.WriteLine(sp.IsOpen.ToString());
                     sp.Open();
                     sp.Write(CHECK_DEVICE_IS_LANDAREN_COMMAND);
                     Logger.i(item + " write:" + CHECK_DEVICE_IS_LANDAREN_COMMAND);
-                    string arrResult = sp.ReadExisting();
-                    Logger.i("first handshake result:" + arrResult);
+                    string sResult = sp.ReadExisting();
+                    Logger.i("first handshake result:" + sResult);
                     // The tester's reply ends in '\r'; reading is retried every 200 ms up to five
                     // times, about one second, then whatever arrived is used.
-                    while (arrResult.Length == 0 || (arrResult.Contains('\r') == false))
+                    while (sResult.Length == 0 || (sResult.Contains('\r') == false))
                     {
                         Thread.Sleep(200);
                         iRetryTimes++;
@@ -226,11 +226,11 @@ namespace BatteryTester_BT1100.DeviceCommand
                         {
                             break;
                         }
-                        arrResult += sp.ReadExisting();
-                        Logger.i("retry get result:" + arrResult + ", " + iRetryTimes);
+                        sResult += sp.ReadExisting();
+                        Logger.i("retry get result:" + sResult + ", " + iRetryTimes);
                     }
-                    Logger.i("final handshake result:" + arrResult);
-                    var arrData = arrResult.Split(',');
+                    Logger.i("final handshake result:" + sResult);
+                    var arrData = sResult.Split(',');
                     sp.Close();
 
                     if (arrData[0].Contains("BT1100_TY"))
@@ -346,7 +346,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     Logger.e("com port is not detection");
                     throw new System.IO.IOException("com port not avaliable");
                 }
-                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
+                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_BITS, DEFAULT_STOPBITS);
                 objPort.Encoding = System.Text.Encoding.UTF8;
                 objPort.Open();
 
@@ -542,11 +542,11 @@ namespace BatteryTester_BT1100.DeviceCommand
         public static bool copyHtmlImageIfNeed()
         {
             string sPath = string.Format("{0}{1}", new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, @"\DeviceDataConverter\Resource\Images\");
-            DirectoryInfo Folder = new DirectoryInfo(sPath);
-            FileInfo[] Folders = Folder.GetFiles();
+            DirectoryInfo imageFolder = new DirectoryInfo(sPath);
+            FileInfo[] imageFiles = imageFolder.GetFiles();
 
             var sSaveFolder = Functions.createApplicationFolder();
-            foreach (var file in Folders)
+            foreach (var file in imageFiles)
             {
                 if (!Directory.Exists(sSaveFolder + Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER))
                 {
@@ -577,7 +577,7 @@ namespace BatteryTester_BT1100.DeviceCommand
         private void cbPortDataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             // One handler reads the whole transfer; events raised while it runs leave it to that one.
-            if (!Monitor.TryEnter(balanceLock))
+            if (!Monitor.TryEnter(receiveLock))
             {
                 return;
             }
@@ -713,7 +713,7 @@ namespace BatteryTester_BT1100.DeviceCommand
             }
             finally
             {
-                Monitor.Exit(balanceLock);
+                Monitor.Exit(receiveLock);
             }
         }
         #endregion
@@ -746,38 +746,38 @@ namespace BatteryTester_BT1100.DeviceCommand
 
             if (usbDevices != null)
             {
-                int tempCount = 0;
-                int nameIndex = 0;
+                int comStartIndex = 0;
+                int comEndIndex = 0;
                 // With several matches the last device in the list wins, and its port name is
                 // taken from between the parentheses in its name.
                 foreach (var usbDevice in usbDevices)
                 {
-                    tempCount = usbDevice.Name.IndexOf('(') + 1;
-                    nameIndex = usbDevice.Name.IndexOf(')');
-                    sComPortName = usbDevice.Name.Substring(tempCount, nameIndex - tempCount);
+                    comStartIndex = usbDevice.Name.IndexOf('(') + 1;
+                    comEndIndex = usbDevice.Name.IndexOf(')');
+                    sComPortName = usbDevice.Name.Substring(comStartIndex, comEndIndex - comStartIndex);
                 }
             }
             try
             {
-                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_TYPE, DEFAULT_STOPBITES);
+                objPort = new SerialPort(sComPortName, BAUD_RATE, DEFAULT_PARITY, DATA_BITS, DEFAULT_STOPBITS);
                 objPort.Encoding = System.Text.Encoding.UTF8;
                 objPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
                 objPort.Open();
 
                 int tryTimes = 0;
-                string ha = Constance.sTimeOut;
+                string handshakeResult = Constance.sTimeOut;
                 //重覆握手，握不到會在ReadData內Timeout
                 do
                 {
                     // Each "z" waits up to one second in ReadData, so ten attempts allow roughly
                     // ten seconds for the bootloader to answer.
                     objPort.Write("z");
-                    ha = ReadData(1);
+                    handshakeResult = ReadData(1);
                     Console.WriteLine($"handshake失敗 = {tryTimes}次");
                     tryTimes++;
 
-                } while (ha == Constance.sTimeOut && tryTimes < 10);
-                if (ha == Constance.sTimeOut)
+                } while (handshakeResult == Constance.sTimeOut && tryTimes < 10);
+                if (handshakeResult == Constance.sTimeOut)
                 {
                     Logger.e($"handshake失敗，handshake失敗{tryTimes}次");
                     throw new Exception(Translator.getCurrentValue("resFWUpdateFail_TryAgain"));
@@ -923,10 +923,10 @@ namespace BatteryTester_BT1100.DeviceCommand
             byte[] parity = new byte[4];
             for (int i = 0; i < fullArray.Length; i += 4) //每次跳四位
             {
-                byte[] perPage = new byte[] { fullArray[i], fullArray[i + 1], fullArray[i + 2], fullArray[i + 3] };
+                byte[] word = new byte[] { fullArray[i], fullArray[i + 1], fullArray[i + 2], fullArray[i + 3] };
                 for (int j = 0; j < 4; j++)
                 {
-                    parity[j] = (byte)(perPage[j] ^ parity[j]);
+                    parity[j] = (byte)(word[j] ^ parity[j]);
                 }
             }
             return parity;
@@ -934,16 +934,16 @@ namespace BatteryTester_BT1100.DeviceCommand
 
         private byte[] FillArrayToMutipleOf4096(byte[] readBin_ByteArray)
         {
-            int fillToMultipleof4096CRC = 0;
+            int fillCount = 0;
             // get the remain count.
             if (readBin_ByteArray.Length % 4096 != 0)
             {
                 // The pad is the gap to the next page boundary; 5000 % 4096 = 904, so 3192 zero
                 // bytes are added.
-                fillToMultipleof4096CRC = 4096 - readBin_ByteArray.Length % 4096;
+                fillCount = 4096 - readBin_ByteArray.Length % 4096;
                 var toListArray = new List<byte>();
                 toListArray.AddRange(readBin_ByteArray);
-                for (int i = 0; i < fillToMultipleof4096CRC; i++)
+                for (int i = 0; i < fillCount; i++)
                 {
                     toListArray.Add(0);
                 }

@@ -250,7 +250,7 @@ namespace BatteryTester_BT1100.Views
             {
                 // The poll interval is 500 ms while no device answers and 1000 ms once one is
                 // present.
-                int slipTimer = 500;
+                int sleepTimer = 500;
                 this.objDeviceCommand.willConnectedLANDARENDevice += this.willConnected;
                 while (true)
                 {
@@ -258,14 +258,14 @@ namespace BatteryTester_BT1100.Views
                     {
                         if (this.objDeviceCommand.isDeviceAvailable())
                         {
-                            slipTimer = 1000;
+                            sleepTimer = 1000;
                             // Invoke blocks this polling thread until the UI thread has handled
                             // the result, so detection checks never pile up on the dispatcher.
                             this.Dispatcher.Invoke(DispatcherPriority.Normal, new didDetectDeviceFinished(this.didFinishedDetection), true);
                         }
                         else
                         {
-                            slipTimer = 500;
+                            sleepTimer = 500;
                             // A lost device only locks the screen while the detected flag is
                             // clear, so a device mid-handshake does not flicker back to the error
                             // image.
@@ -273,7 +273,7 @@ namespace BatteryTester_BT1100.Views
                                 this.Dispatcher.Invoke(DispatcherPriority.Normal, new didDetectDeviceFinished(this.didFinishedDetection), false);
                         }
                     }
-                    Thread.Sleep(slipTimer);
+                    Thread.Sleep(sleepTimer);
                 }
             }
             catch (ThreadAbortException abortException)

@@ -182,7 +182,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                 // DetectAndHandshake.
                 if (DetectAndHandshake(Constance.sLANDAREN_BT1100_PID, Constance.sLANDAREN_BT1100_VID) == true)
                 {
-                    Constance.CONNECT_DEVICE = "BT1100_TY";
+                    Constance.CONNECT_DEVICE = Constance.DEVICE_NAME_1100;
                     return true;
                 }
 
@@ -233,7 +233,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     var arrData = sResult.Split(',');
                     sp.Close();
 
-                    if (arrData[0].Contains("BT1100_TY"))
+                    if (arrData[0].Contains(Constance.DEVICE_NAME_1100))
                     {
                         Logger.i("arrResult[0]:" + arrData[0] + "contains BT1100_TY");
                         emDeviceType = DEVICE_TYPE.READWRITE;
@@ -274,8 +274,7 @@ namespace BatteryTester_BT1100.DeviceCommand
 
         public bool DetectAndHandshake(string PID, string VID)
         {
-            var comNameList = new List<string>();
-            comNameList = ScanComNamesByPIDVID(PID, VID);
+            var comNameList = ScanComNamesByPIDVID(PID, VID);
             if (comNameList != null && comNameList.Count > 0)
             {
                 // A port name remembered from an earlier handshake is reused without probing again
@@ -433,8 +432,8 @@ namespace BatteryTester_BT1100.DeviceCommand
                     // the whole conversion ends in didErrorReceivedData.
                     char typeChar = sData.First();
                     int type = Convert.ToInt32(typeChar.ToString());
-                    int entryLength = Convert.ToUInt16(sData.IndexOf("\r"));
-                    if (type == 5)
+                    int entryLength = sData.IndexOf("\r");
+                    if (type == DeviceDataConverter.TestTypeFactory.truckTest_BT1100.representNumber)
                     {
                         var entryData = sData.Substring(0, entryLength);
                         var entry = entryData.Split(',');
@@ -467,8 +466,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                             // the order received.
                             dictTempHTML[type] = sHtml + dictTempHTML[type];
 
-                            // The loop stops when entry[12] is "7", which the existing comment
-                            // describes as the stop packet.
+                            // entry[12] is the first group's state; "7" means the test was stopped.
                             if (entry[12] == "7")//偵測到停止封包就代表沒資料了
                             {
                                 break;
@@ -477,7 +475,7 @@ namespace BatteryTester_BT1100.DeviceCommand
 
                         sData = sData.Substring(entryLength + 1);
                     }
-                    else if (type == 4)
+                    else if (type == DeviceDataConverter.TestTypeFactory.packTest_BT1100.representNumber)
                     {
                         var entryData = sData.Substring(0, entryLength);
                         var entry = entryData.Split(',');
@@ -771,7 +769,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                 {
                     // Each "z" waits up to one second in ReadData, so ten attempts allow roughly
                     // ten seconds for the bootloader to answer.
-                    objPort.Write("z");
+                    objPort.Write(Constance.handshakeCmd);
                     handshakeResult = ReadData(1);
                     Console.WriteLine($"handshake失敗 = {tryTimes}次");
                     tryTimes++;
@@ -789,15 +787,13 @@ namespace BatteryTester_BT1100.DeviceCommand
 
 
 
-                string bin = flashFilePath;
                 long length;
                 byte[] destination;
-                using (var stream = new FileStream(bin, FileMode.Open))
+                using (var stream = new FileStream(flashFilePath, FileMode.Open))
                 using (var reader = new BinaryReader(stream))
                 {
                     length = stream.Length;
                     destination = reader.ReadBytes((int)length);
-                    var sourceQueue = new Queue<byte>(destination);
                 }
                
                 // The image is padded with zero bytes to whole 4096-byte pages because every
@@ -857,7 +853,7 @@ namespace BatteryTester_BT1100.DeviceCommand
                     else
                     {
                         //百分比 = 起始百分比 + (成功燒錄bin檔的長度) / (總長度) * (100 - 起始百分比)
-                        int currentPercent = startPercent + (int)((float)(i + COUNT_PER_PACKAGE) / (float)length * (100 - startPercent));
+                        int currentPercent = startPercent + (int)((float)(i + COUNT_PER_PACKAGE) / length * (100 - startPercent));
                         controlProgressBar(currentPercent);
                     }
                 }

@@ -54,8 +54,7 @@ namespace BatteryTester_BT1100.Views
                 {
                     // A LocImageExtension binding, rather than a fixed source, lets the image
                     // change again when the culture changes.
-                    LocImageExtension btnHoverImg = new LocImageExtension("ResourceAssembly:ResTexts:btn_OK_hover");
-                    btnHoverImg.SetBinding(doPrint, Image.SourceProperty);
+                    new LocImageExtension("ResourceAssembly:ResTexts:btn_OK_hover").SetBinding(doPrint, Image.SourceProperty);
                 }
             }
             catch (Exception ex)
@@ -71,8 +70,7 @@ namespace BatteryTester_BT1100.Views
             {
                 if (sender == doPrint)
                 {
-                    LocImageExtension btnImg = new LocImageExtension("ResourceAssembly:ResTexts:btn_OK");
-                    btnImg.SetBinding(doPrint, Image.SourceProperty);
+                    new LocImageExtension("ResourceAssembly:ResTexts:btn_OK").SetBinding(doPrint, Image.SourceProperty);
                 }
             }
             catch (Exception ex)
@@ -91,8 +89,7 @@ namespace BatteryTester_BT1100.Views
             {
                 if (sender == doPrint)
                 {
-                    LocImageExtension btnImg = new LocImageExtension("ResourceAssembly:ResTexts:btn_OK_msover");
-                    btnImg.SetBinding(doPrint, Image.SourceProperty);
+                    new LocImageExtension("ResourceAssembly:ResTexts:btn_OK_msover").SetBinding(doPrint, Image.SourceProperty);
                 }
             }
             catch (Exception ex)

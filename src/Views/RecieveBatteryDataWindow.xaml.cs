@@ -192,7 +192,7 @@ namespace BatteryTester_BT1100.Views
         }
         private void goBackMainWidnow(object sender, RoutedEventArgs e)
         {
-            Switcher.Switch((Switcher.pageSwitcher.uiMainWindow));
+            Switcher.Switch(Switcher.pageSwitcher.uiMainWindow);
         }
 
         private void didFinishedDetection(bool bIsAvaliable)
@@ -390,10 +390,10 @@ namespace BatteryTester_BT1100.Views
             string sTitle = Translator.getCurrentValue("resInfoDialogTitle");
             string sContent = Translator.getCurrentValue("resDeviceNoData");
 
-            MessageBoxResult result = MessageBox.Show(sContent,
-                                                      sTitle,
-                                                      MessageBoxButton.OK,
-                                                      MessageBoxImage.Asterisk);
+            MessageBox.Show(sContent,
+                            sTitle,
+                            MessageBoxButton.OK,
+                            MessageBoxImage.Asterisk);
         }
         /// <summary>
         /// The failed command object is disposed here and replaced, so the detection thread and a
@@ -417,13 +417,13 @@ namespace BatteryTester_BT1100.Views
                 btnGoBack.IsEnabled = true;
 
 
-                string sTitle = Translator.getCurrentValue("resErrorDialogTitle"); ;
-                string sContent = Translator.getCurrentValue("resTransmissionFailure"); ;
+                string sTitle = Translator.getCurrentValue("resErrorDialogTitle");
+                string sContent = Translator.getCurrentValue("resTransmissionFailure");
 
-                MessageBoxResult result = MessageBox.Show(sContent,
-                                                          sTitle,
-                                                          MessageBoxButton.OK,
-                                                          MessageBoxImage.Error);
+                MessageBox.Show(sContent,
+                                sTitle,
+                                MessageBoxButton.OK,
+                                MessageBoxImage.Error);
 
             }));
 
@@ -445,11 +445,8 @@ namespace BatteryTester_BT1100.Views
 
             }));
 
-            string sTitle = null;
-            string sContent = null;
-
-            sTitle = Translator.getCurrentValue("resNoticeDialogTitle");
-            sContent = Translator.getCurrentValue("resDeleteDeviceData");
+            string sTitle = Translator.getCurrentValue("resNoticeDialogTitle");
+            string sContent = Translator.getCurrentValue("resDeleteDeviceData");
 
             MessageBoxResult result;
 
@@ -467,11 +464,11 @@ namespace BatteryTester_BT1100.Views
 
                         if (this.objDeviceCommand.doEraseDeviceData())
                         {
-                            result = MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataSuccess"), Translator.getCurrentValue("resDeleteDeviceDataSuccessTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
+                            MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataSuccess"), Translator.getCurrentValue("resDeleteDeviceDataSuccessTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
                         }
                         else
                         {
-                            result = MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataError"), Translator.getCurrentValue("resDeleteDeviceDataErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
+                            MessageBox.Show(Translator.getCurrentValue("resDeleteDeviceDataError"), Translator.getCurrentValue("resDeleteDeviceDataErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
 
                         }
 

@@ -30,14 +30,14 @@ namespace BatteryTester_BT1100.Views
 
         private string focusingID;
         private int focusingCursorPos;
-        private bool bFlag = false;
+        private bool bMutexCreated = false;
         private Mutex objMutex;
 
         public ViewBatteryDataDetailWindow(TestType testType)
         {
             // A named mutex per test type lets only one of these windows per type own the name.
-            // bFlag is true only when this call created it, and canUse() reports that flag.
-            objMutex = new Mutex(false, "ViewBatteryDataDetailWindow" + testType.ToString(), out bFlag);
+            // bMutexCreated is true only when this call created it, and canUse() reports it.
+            objMutex = new Mutex(false, "ViewBatteryDataDetailWindow" + testType.ToString(), out bMutexCreated);
 
             InitializeComponent();
 
@@ -115,7 +115,7 @@ namespace BatteryTester_BT1100.Views
 
             theHtml = theHtml.Replace("<{$IMAGE_URL}>", Functions.EscapeToCssUrl(Constance.BATTERYTESTER_SAVE_FOLDER) + Functions.EscapeToCssUrl(Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER));
 
-            Dictionary<string, string> menus = new Dictionary<string, string>(){
+            Dictionary<string, string> columnNames = new Dictionary<string, string>(){
                 {"{$SELECT_ALL}", "resColumnSelectAll"},
                 {"{$TEST_INFORMATION}", "resColumnTestInformation"},
                 {"{$TEST_NO}",      "resColumnNumber"},
@@ -174,9 +174,9 @@ namespace BatteryTester_BT1100.Views
 
             // Each placeholder is replaced everywhere in the page. Several keys map to the same
             // resource, so they show the same label.
-            foreach (var menu in menus)
+            foreach (var columnName in columnNames)
             {
-                theHtml = theHtml.Replace(menu.Key, Translator.getCurrentValue(menu.Value));
+                theHtml = theHtml.Replace(columnName.Key, Translator.getCurrentValue(columnName.Value));
             }
 
             // Only the initial load writes the file. Search results pass false so the stored
@@ -222,8 +222,7 @@ namespace BatteryTester_BT1100.Views
             // mask is drawn first. LoadCompleted hides it again.
             Dispatcher.Invoke(DispatcherPriority.Background, new System.Action(() => {
 
-                string nessHtml = (string)html;
-                wbResultView.NavigateToString(nessHtml);
+                wbResultView.NavigateToString((string)html);
             }));
 
         }
@@ -244,9 +243,7 @@ namespace BatteryTester_BT1100.Views
             }
 
             Dispatcher.Invoke(DispatcherPriority.Background, new System.Action(() => {
-                var uri =
-                new Uri(Constance.BATTERYTESTER_SAVE_FOLDER + iReportType.saveFileName);
-                wbResultView.Navigate(uri);
+                wbResultView.Navigate(new Uri(Constance.BATTERYTESTER_SAVE_FOLDER + iReportType.saveFileName));
             }));
         }
 
@@ -261,7 +258,7 @@ namespace BatteryTester_BT1100.Views
 
         public bool canUse()
         {
-            return bFlag;
+            return bMutexCreated;
         }
 
         private void btnMouseEnter(object sender, EventArgs e)
@@ -442,26 +439,22 @@ namespace BatteryTester_BT1100.Views
             return base2.ToString();
         }
 
-        public void didDeleteData(Object objects)
+        public void didDeleteData(string[] selectedIndex)
         {
-            // Script passes the ids of the checked rows. The cast throws if anything other than a
-            // string[] arrives.
-            string[] selectedIndex = (string[])objects;
-            
+            // Script passes the ids of the checked rows.
             sHtml = iReportType.deleteDataByArray(selectedIndex);
             // Looks for a cell holding exactly four digits. When no such cell is left, the report
             // is treated as empty.
-            string theITAG = @"<td>(\d){4}</td>";
-            Regex matchSource = new Regex(theITAG, RegexOptions.IgnoreCase);
+            string indexCellPattern = @"<td>(\d){4}</td>";
+            Regex indexCellRegex = new Regex(indexCellPattern, RegexOptions.IgnoreCase);
 
-            MatchCollection ss = matchSource.Matches(sHtml);
-            if (ss.Count == 0)
+            MatchCollection indexCells = indexCellRegex.Matches(sHtml);
+            if (indexCells.Count == 0)
             {
                 // uiControl must have been set to a ViewBatteryDataWindow before any delete,
                 // otherwise the cast fails.
-                ViewBatteryDataWindow bd = (ViewBatteryDataWindow)(object)this.uiControl;
                 // After the last row is deleted, the parent window regenerates the HTML file.
-                bd.doCheckFileExists(); // HTML 파일 재 생성
+                ((ViewBatteryDataWindow)this.uiControl).doCheckFileExists(); // HTML 파일 재 생성
                 wbResultView.NavigateToString(sHtml);
 
             }
@@ -517,12 +510,12 @@ namespace BatteryTester_BT1100.Views
                 wbResultView2.NavigateToString(theHtml);
 
                 // The print only runs if the user confirms in MaskWindow, which raises didPrint.
-                MaskWindow test = new MaskWindow();
-                test.didPrint += doAgreePrintClick;
-                test.Owner = this;
-                test.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                MaskWindow uiMaskWindow = new MaskWindow();
+                uiMaskWindow.didPrint += doAgreePrintClick;
+                uiMaskWindow.Owner = this;
+                uiMaskWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-                test.ShowDialog();
+                uiMaskWindow.ShowDialog();
             }
             catch (Exception ex)
             {
@@ -568,7 +561,7 @@ namespace BatteryTester_BT1100.Views
                     sfd.FilterIndex = 1;
 
                     if (sPrevFilePath != null)
-                        sfd.InitialDirectory = Path.GetDirectoryName(sPrevFilePath).ToString();
+                        sfd.InitialDirectory = Path.GetDirectoryName(sPrevFilePath);
 
                     sfd.FileName = "file name";
                     sfd.OverwritePrompt = true;
@@ -581,35 +574,35 @@ namespace BatteryTester_BT1100.Views
                         if (sfd.FilterIndex == 2 || sfd.FilterIndex == 3)
                         {
                             // A null type means no Excel COM registration exists on this machine.
-                            Type typeMsg = Type.GetTypeFromProgID("Excel.Application");
-                            if (typeMsg == null)
+                            Type excelType = Type.GetTypeFromProgID("Excel.Application");
+                            if (excelType == null)
                             {
-                                string strText = Translator.getCurrentValue("resNoInstalledExcelTitle");
-                                string strCaption = Translator.getCurrentValue("resNoInstalledExcel");
-                                var result = MessageBox.Show(strCaption, strText, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                string strCaption = Translator.getCurrentValue("resNoInstalledExcelTitle");
+                                string strText = Translator.getCurrentValue("resNoInstalledExcel");
+                                MessageBox.Show(strText, strCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 Console.WriteLine("No Excel Installed");
                                 return;
                             }
 
                             // Version 얻어오기: the COM type only names mscorlib's version, so the
                             // installed Excel's comes from its CurVer, e.g. "Excel.Application.16"
-                            string strMsg = (string)Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CurVer").GetValue("");
+                            string strVersion = (string)Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"Excel.Application\CurVer").GetValue("");
                             string strFind = "Excel.Application.";
-                            strMsg = strMsg.Substring(strMsg.IndexOf(strFind) + strFind.Length, 2);
-                            int numMsg = Convert.ToInt32(strMsg);
-                            if (numMsg < Constance.availableExcelVersion)
+                            strVersion = strVersion.Substring(strVersion.IndexOf(strFind) + strFind.Length, 2);
+                            int numVersion = Convert.ToInt32(strVersion);
+                            if (numVersion < Constance.availableExcelVersion)
                             {
-                                string strText = Translator.getCurrentValue("resExcelVersionTooOldTitle");
-                                string strCaption = Translator.getCurrentValue("resExcelVersionTooOld");
-                                var result = MessageBox.Show(strCaption, strText, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                string strCaption = Translator.getCurrentValue("resExcelVersionTooOldTitle");
+                                string strText = Translator.getCurrentValue("resExcelVersionTooOld");
+                                MessageBox.Show(strText, strCaption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 Console.WriteLine("Currently Excel Version too old");
                                 return;
                             }
                             if (String.IsNullOrEmpty(theHtml)) // Html 이 비어 있을 경우 (Excel Hang 상황 방지)
                             {
                                 string strTitle = Translator.getCurrentValue("resInfoDialogTitle");
-                                string strCaption = Translator.getCurrentValue("resDeviceNoData");
-                                var result = MessageBox.Show(strCaption, strTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                string strText = Translator.getCurrentValue("resDeviceNoData");
+                                MessageBox.Show(strText, strTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
 
@@ -628,8 +621,8 @@ namespace BatteryTester_BT1100.Views
                             if (String.IsNullOrEmpty(theHtml)) // Html 이 비어 있을 경우 (Excel Hang 상황 방지)
                             {
                                 string strTitle = Translator.getCurrentValue("resInfoDialogTitle");
-                                string strCaption = Translator.getCurrentValue("resDeviceNoData");
-                                var result = MessageBox.Show(strCaption, strTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                string strText = Translator.getCurrentValue("resDeviceNoData");
+                                MessageBox.Show(strText, strTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
                             System.IO.File.WriteAllText(sfd.FileName, theHtml);
@@ -639,23 +632,14 @@ namespace BatteryTester_BT1100.Views
                             if (String.IsNullOrEmpty(theHtml)) // Html 이 비어 있을 경우 (Excel Hang 상황 방지)
                             {
                                 string strTitle = Translator.getCurrentValue("resInfoDialogTitle");
-                                string strCaption = Translator.getCurrentValue("resDeviceNoData");
-                                var result = MessageBox.Show(strCaption, strTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                string strText = Translator.getCurrentValue("resDeviceNoData");
+                                MessageBox.Show(strText, strTitle, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                                 return;
                             }
 
-                            //Your HTML code
-                            var filePath = sfd.FileName;
-                            var htmlContent = theHtml;
-
-                            //Step 1 : Create an instance of SimplePechkin
                             var converter = new Pechkin.SimplePechkin(new Pechkin.GlobalConfig());
-
-                            //Step 2 : convert to PDF
-                            var pdfBuf = converter.Convert(htmlContent);
-
-                            //Step 3.        Save as PDF
-                            System.IO.File.WriteAllBytes(filePath, pdfBuf);
+                            var pdfBuf = converter.Convert(theHtml);
+                            System.IO.File.WriteAllBytes(sfd.FileName, pdfBuf);
                         }
                         if (isExportExcel)
                         {
@@ -703,16 +687,15 @@ namespace BatteryTester_BT1100.Views
             }
             else
             {
-                ushort HTML_I_TAG = iReportType.htmlITAG;
                 // A row chunk is the <tr id ...> tag plus htmlITAG further text-and-tag pieces.
                 // With htmlITAG 3, for example, it covers the opening tag and the next three
                 // '>'-terminated pieces.
-                string trPattern = @"<tr id[^>]+>([^>]+>){" + HTML_I_TAG + "}";
+                string trPattern = @"<tr id[^>]+>([^>]+>){" + iReportType.htmlITAG + "}";
                 Regex trMatchs = new Regex(trPattern, RegexOptions.IgnoreCase);
-                string samputHtml = iReportType.getThemeHTML();
+                string sampleHtml = iReportType.getThemeHTML();
 
                 StringBuilder replacer = new StringBuilder("");
-                samputHtml = samputHtml.Replace("<{$IMAGE_URL}>", Functions.EscapeToCssUrl(Constance.BATTERYTESTER_SAVE_FOLDER) + Functions.EscapeToCssUrl(Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER));
+                sampleHtml = sampleHtml.Replace("<{$IMAGE_URL}>", Functions.EscapeToCssUrl(Constance.BATTERYTESTER_SAVE_FOLDER) + Functions.EscapeToCssUrl(Constance.BATTERYTESTER_IMAGE_SAVE_FOLDER));
 
                 foreach (Match m in trMatchs.Matches(sHtml))
                 {
@@ -730,11 +713,11 @@ namespace BatteryTester_BT1100.Views
 
                 // Matched rows are placed into a fresh theme page. Labels are translated without
                 // overwriting the saved report file.
-                samputHtml = samputHtml.Replace("<{$CONTENT}>", replacer.ToString());
-                samputHtml = ConvertColumnsName(samputHtml, false);
+                sampleHtml = sampleHtml.Replace("<{$CONTENT}>", replacer.ToString());
+                sampleHtml = ConvertColumnsName(sampleHtml, false);
 
-                SetHtml(samputHtml);
-                sSearchHtml = samputHtml;
+                SetHtml(sampleHtml);
+                sSearchHtml = sampleHtml;
                 bIsSearchMode = true;
             }
         }
@@ -819,10 +802,9 @@ namespace BatteryTester_BT1100.Views
             }
 
             StringBuilder replacer = new StringBuilder("");
-            ushort HTML_I_TAG = iReportType.htmlITAG;
             // Row ids must be exactly four characters for a row to be picked up. The id is
             // captured in group 1.
-            string trPattern = @"<tr id=""(\d{4})"">([^>]+>){" + HTML_I_TAG + "}";
+            string trPattern = @"<tr id=""(\d{4})"">([^>]+>){" + iReportType.htmlITAG + "}";
             Regex trMatchs = new Regex(trPattern, RegexOptions.IgnoreCase);
 
             foreach (Match m in trMatchs.Matches(theHtml))

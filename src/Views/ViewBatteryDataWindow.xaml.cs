@@ -32,8 +32,7 @@ namespace BatteryTester_BT1100.Views
         /// <summary>
         /// This holds the most recent import thread, so unload and shutdown can stop it.
         /// </summary>
-        private Thread mAlertThread = null;
-        private MessageBox mbImpoortBox = null;
+        private Thread mImportThread = null;
 
         public ViewBatteryDataWindow()
         {
@@ -86,14 +85,14 @@ namespace BatteryTester_BT1100.Views
             {
                 // Each state is a new localized binding on Image.Source, so the image follows the
                 // current language. Only the branch that matches the sender runs.
-                if (sender == btnGoBack) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_back_hover"); locImg.SetBinding(btnGoBack, Image.SourceProperty); }
-                if (sender == btnImport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_importList_hover"); locImg.SetBinding(btnImport, Image.SourceProperty); }
+                if (sender == btnGoBack) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_back_hover").SetBinding(btnGoBack, Image.SourceProperty); }
+                if (sender == btnImport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_importList_hover").SetBinding(btnImport, Image.SourceProperty); }
 
-                if (sender == btnBTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Battery_Test_hover"); locImg.SetBinding(btnBTReport, Image.SourceProperty); }
-                if (sender == btnSYSReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:System_Test_hover"); locImg.SetBinding(btnSYSReport, Image.SourceProperty); }
-                if (sender == btnIVTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:In_Vehicle_Test_hover"); locImg.SetBinding(btnIVTReport, Image.SourceProperty); }
-                if (sender == btnPTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Pack_Test_hover"); locImg.SetBinding(btnPTReport, Image.SourceProperty); }
-                if (sender == btnTTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Truck_Test_hover"); locImg.SetBinding(btnTTReport, Image.SourceProperty); }
+                if (sender == btnBTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Battery_Test_hover").SetBinding(btnBTReport, Image.SourceProperty); }
+                if (sender == btnSYSReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:System_Test_hover").SetBinding(btnSYSReport, Image.SourceProperty); }
+                if (sender == btnIVTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:In_Vehicle_Test_hover").SetBinding(btnIVTReport, Image.SourceProperty); }
+                if (sender == btnPTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Pack_Test_hover").SetBinding(btnPTReport, Image.SourceProperty); }
+                if (sender == btnTTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Truck_Test_hover").SetBinding(btnTTReport, Image.SourceProperty); }
 
             }
             catch (Exception err)
@@ -109,14 +108,14 @@ namespace BatteryTester_BT1100.Views
             {
                 // Leaving the button restores the normal image. It also replaces the pressed image
                 // if the mouse leaves while the button is held down.
-                if (sender == btnGoBack) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_back"); locImg.SetBinding(btnGoBack, Image.SourceProperty); }
-                if (sender == btnImport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_importList"); locImg.SetBinding(btnImport, Image.SourceProperty); }
+                if (sender == btnGoBack) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_back").SetBinding(btnGoBack, Image.SourceProperty); }
+                if (sender == btnImport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_importList").SetBinding(btnImport, Image.SourceProperty); }
 
-                if (sender == btnBTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Battery_Test"); locImg.SetBinding(btnBTReport, Image.SourceProperty); }
-                if (sender == btnSYSReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:System_Test"); locImg.SetBinding(btnSYSReport, Image.SourceProperty); }
-                if (sender == btnIVTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:In_Vehicle_Test"); locImg.SetBinding(btnIVTReport, Image.SourceProperty); }
-                if (sender == btnPTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Pack_Test"); locImg.SetBinding(btnPTReport, Image.SourceProperty); }
-                if (sender == btnTTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Truck_Test"); locImg.SetBinding(btnTTReport, Image.SourceProperty); }
+                if (sender == btnBTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Battery_Test").SetBinding(btnBTReport, Image.SourceProperty); }
+                if (sender == btnSYSReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:System_Test").SetBinding(btnSYSReport, Image.SourceProperty); }
+                if (sender == btnIVTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:In_Vehicle_Test").SetBinding(btnIVTReport, Image.SourceProperty); }
+                if (sender == btnPTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Pack_Test").SetBinding(btnPTReport, Image.SourceProperty); }
+                if (sender == btnTTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Truck_Test").SetBinding(btnTTReport, Image.SourceProperty); }
 
             }
             catch (Exception err)
@@ -131,14 +130,14 @@ namespace BatteryTester_BT1100.Views
             {
                 // The pressed image is set on the button-down event. The click action itself is
                 // wired to MouseLeftButtonUp in the XAML.
-                if (sender == btnGoBack) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_back_msover"); locImg.SetBinding(btnGoBack, Image.SourceProperty); }
-                if (sender == btnImport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_importList_msover"); locImg.SetBinding(btnImport, Image.SourceProperty); }
+                if (sender == btnGoBack) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_back_msover").SetBinding(btnGoBack, Image.SourceProperty); }
+                if (sender == btnImport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:btn_importList_msover").SetBinding(btnImport, Image.SourceProperty); }
 
-                if (sender == btnBTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Battery_Test_msover"); locImg.SetBinding(btnBTReport, Image.SourceProperty); }
-                if (sender == btnSYSReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:System_Test_msover"); locImg.SetBinding(btnSYSReport, Image.SourceProperty); }
-                if (sender == btnIVTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:In_Vehicle_Test_msover"); locImg.SetBinding(btnIVTReport, Image.SourceProperty); }
-                if (sender == btnPTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Pack_Test_msover"); locImg.SetBinding(btnPTReport, Image.SourceProperty); }
-                if (sender == btnTTReport) { WPFLocalizeExtension.Extensions.LocImageExtension locImg = new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Truck_Test_msover"); locImg.SetBinding(btnTTReport, Image.SourceProperty); }
+                if (sender == btnBTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Battery_Test_msover").SetBinding(btnBTReport, Image.SourceProperty); }
+                if (sender == btnSYSReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:System_Test_msover").SetBinding(btnSYSReport, Image.SourceProperty); }
+                if (sender == btnIVTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:In_Vehicle_Test_msover").SetBinding(btnIVTReport, Image.SourceProperty); }
+                if (sender == btnPTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Pack_Test_msover").SetBinding(btnPTReport, Image.SourceProperty); }
+                if (sender == btnTTReport) { new WPFLocalizeExtension.Extensions.LocImageExtension("ResourceAssembly:ResTexts:Truck_Test_msover").SetBinding(btnTTReport, Image.SourceProperty); }
 
             }
             catch (Exception err)
@@ -435,7 +434,7 @@ namespace BatteryTester_BT1100.Views
                         // the progress bar. Every UI change from inside this delegate goes through
                         // Dispatcher.Invoke, which blocks the worker until the UI thread has run
                         // the action.
-                        mAlertThread = new Thread(new ThreadStart(delegate ()
+                        mImportThread = new Thread(new ThreadStart(delegate ()
                         {
                             // The handler is attached before the import starts so every progress
                             // callback reaches the bar. TestType raises this event statically, so
@@ -446,13 +445,13 @@ namespace BatteryTester_BT1100.Views
                             // The import reports its outcome as a string code. Only "SUCCEED" and
                             // "FORMAT_NO_SUPPORT" are told apart, and any other value shows the
                             // generic failure message.
-                            string ReadStr = TestType.importReportByString(objOpenDialog.FileName);
+                            string sImportResult = TestType.importReportByString(objOpenDialog.FileName);
 
 
 
                             //開始匯入資料
 
-                            if (ReadStr == "SUCCEED")//內容物符合。。。。。
+                            if (sImportResult == "SUCCEED")//內容物符合。。。。。
                             {
 
                                 // These checks only enable buttons and never disable one, because
@@ -501,7 +500,7 @@ namespace BatteryTester_BT1100.Views
                                 ));
 
                             }
-                            else if (ReadStr == "FORMAT_NO_SUPPORT")//檔案不是標準的。。。。
+                            else if (sImportResult == "FORMAT_NO_SUPPORT")//檔案不是標準的。。。。
                             {
 
                                 //開啟警報視窗
@@ -549,7 +548,7 @@ namespace BatteryTester_BT1100.Views
                         // This try only covers creating and starting the thread. An exception
                         // thrown inside the delegate is raised on the worker thread and is not
                         // caught here.
-                        mAlertThread.Start();
+                        mImportThread.Start();
                     }
                     catch (ThreadAbortException Exp)
                     {
@@ -588,10 +587,10 @@ namespace BatteryTester_BT1100.Views
         {
             try
             {
-                if (mAlertThread != null)
+                if (mImportThread != null)
                 {
-                    mAlertThread.Abort();
-                    mAlertThread = null;
+                    mImportThread.Abort();
+                    mImportThread = null;
                 }
             }
             catch (ThreadAbortException Exp)
@@ -616,10 +615,10 @@ namespace BatteryTester_BT1100.Views
             {
                 TestType.didProcessImportData -= didProcessData;
                 this.Dispatcher.ShutdownStarted -= Dispatcher_ShutdownStarted;
-                if (mAlertThread != null)
+                if (mImportThread != null)
                 {
-                    mAlertThread.Abort();
-                    mAlertThread = null;
+                    mImportThread.Abort();
+                    mImportThread = null;
                 }
             }
             catch (ThreadAbortException Exp)
